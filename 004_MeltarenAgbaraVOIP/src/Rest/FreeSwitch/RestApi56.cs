@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Meltaren.AgbaraVOIP.Rest.Util;
+using Meltaren.AgbaraVOIP.Rest.Model;
+using System.Web;
+using Meltaren.AgbaraVOIP.Rest.Exceptions;
+using Meltaren.AgbaraVOIP.FreeSwitch;
+using Nancy;
+using Nancy.Helpers;
+using Nancy.ModelBinding;
+using Meltaren.AgbaraVOIP.Library.Configurations;
+using Nancy.IO;
+
+namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
+{
+    public class RestApi56
+    {
+        internal RESTInboundSocket inboundsocket;
+
+        #region Call
+
+
+
+        private CallRequest _prepare_call_request(string caller_id, string to, string extra_dial_string, string gw, string gw_codecs, string gw_timeouts, string gw_retries, string send_digits, string time_limit, string hangup_on_ring, string answer_url, string ring_url, string hangup_url)
+        {
+            Stack<Gateway> gateways = new Stack<Gateway>();
+            Queue<string> retries = new Queue<string>();
+            Queue<string> codecs = new Queue<string>();
+            Queue<string> timeouts = new Queue<string>();
+            Queue<string> gateway_list = new Queue<string>();
+
+            StringBuilder call_vars = new StringBuilder();
+            string sched_id = string.Empty;
+
+            // remove parallel-dial delimiter and take only first number till first occurence of "," or "|"
+            to = to.Split(new char[] { ',', '|' })[0];
+
+            // break gateway list and store it in a queue
+            foreach (string gateway in gw.Split(new char[] { ',' }))
+            {
+                gateway_list.Enqueue(gateway.TrimEnd(new char[] { '/' }));
+            }
+
+            // break gateway codecs and store it in a queue
+            if (!string.IsNullOrEmpty(gw_codecs))
+            {
+                foreach (string codec in gw_codecs.Split(new char[] { ',' }))
+                {
+                    codecs.Enqueue(codec);
+                }
+            }
+
+            // break gateway timeouts array and store it in a queue
+            if (!string.IsNullOrEmpty(gw_timeouts))
+            {
+                foreach (string timeout in gw_timeouts.Split(new char[] { ',' }))
+                {
+                    timeouts.Enqueue(timeout);
+                }
+            }
+
+            // break gateway retries and store it in a queue
+            if (!string.IsNullOrEmpty(gw_retries))
+            {
+                foreach (string retry in gw_retries.Split(new char[] { ',' }))
+                {
+                    retries.Enqueue(retry);
+                }
+            }
+
+            // Create a Unique ID for this Request
+            Guid request_uuid = Guid.NewGuid();
+            string uuid = request_uuid.ToString();
+
+            // Store request UUID
+            call_vars.Append("agbaravoip_request_uuid=" + uuid);
+
+            call_vars.AppendFormat("agbaravoip_answer_url={0}", answer_url);
+
+            call_vars.AppendFormat("origination_caller_id_number={0}", caller_id);
+
+            // PLACE THE EXTRA DIAL STRING IN THE B-LEG (USED IN FMC)
+            if (!string.IsNullOrEmpty(extra_dial_string))
+                call_vars.Append(extra_dial_string);
+
+            // CHECK IF THE HANGUP-ON-RING IS SET
+            int _hangup_on_ring = 0;
+            if (!Int32.TryParse(hangup_on_ring, out _hangup_on_ring))
+                _hangup_on_ring = -1;
+
+            if (_hangup_on_ring == 0)
+                call_vars.Append("execute_on_ring='hangup ORIGINATOR_CANCEL'");
+            else if (_hangup_on_ring > 0)
+                call_vars.AppendFormat("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL'", _hangup_on_ring);
+
+            // CHECK IF THE SEND-DIGITS IS SET
+            if (!string.IsNullOrEmpty(send_digits))
+                call_vars.AppendFormat("execute_on_answer='send_dtmf {0}'", send_digits);
+
+            // CHECK IF THE TIME LIMIT IS SET (min = -1)
+            int _time_limit = 0;
+            if (!Int32.TryParse(time_limit, out _time_limit))
+                _time_limit = -1;
+
+            if (_time_limit > 0)
+            {
+                sched_id = Guid.NewGuid().ToString();
+                call_vars.AppendFormat("api_on_answer='sched_api {0} +{1} hupall ALLOTTED_TIMEOUT agbaravoip_request_uuid {2}'",
+                    sched_id, time_limit, uuid);
+
+                call_vars.AppendFormat("agbaravoip_sched_hangup_id={0}", sched_id);
+            }
+
+            string vars = string.Join(",", new object[] { call_vars });
+
+            // CREATE CALL STRINGS (COMMA-SEPARATED IF MORE THAN ONE)
+            foreach (string gateway in gateway_list)
+            {
+                string _gw_codec = string.Empty;
+                int _gw_retry = 0;
+                int _gw_timeout = 0;
+
+                try
+                {
+                    _gw_codec = codecs.Dequeue();
+                }
+                catch (Exception)
+                {
+                    _gw_codec = "";
+                }
+
+                try
+                {
+                    _gw_retry = Int32.Parse(retries.Dequeue());
+                }
+                catch (Exception)
+                {
+                    _gw_retry = 1;
+                }
+
+                try
+                {
+                    _gw_timeout = Int32.Parse(timeouts.Dequeue());
+                }
+                catch (Exception)
+                {
+                }
+
+                for (int _index = 1; _index <= _gw_retry; _index++)
+                {
+                    Gateway _gateway = new Gateway(uuid, to, gateway, _gw_codec, _time_limit.ToString(), extra_dial_string);
+                    gateways.Push(_gateway);
+                }
+            }
+
+            // Create CallRequest
+            CallRequest call_request = new CallRequest(uuid, gateways, answer_url, ring_url, hangup_url);
+
+            return call_request;
+        }
+
+        bool is_valid_url(string url)
+        {
+            return true;
+        }
+
+        PostCallResponse Call(PostCallRequest request)
+        {
+            PostCallResponse response = new PostCallResponse();
+
+            // CHECK IF MANDATORY PARAMETERS SUCH AS 'FROM', 'TO', 'GW', 'ANSWER_URL' ARE AVAILABLE
+            if (string.IsNullOrEmpty(request.From) ||
+                string.IsNullOrEmpty(request.To) ||
+                string.IsNullOrEmpty(request.Gateways) ||
+                string.IsNullOrEmpty(request.AnswerUrl))
+            {
+                response.Message = "Mandatory Parameters Missing";
+                response.Result = false;
+                response.RequestUUID = "";
+                return response;
+            }
+
+            // Check whether the URL is in a proper Format, if yes, send them to the CallRequest.
+            if (!is_valid_url(request.AnswerUrl))
+            {
+                // Invalid Answer URL - Throw an Error
+                response.Message = "Answer URL is not Valid";
+                response.RequestUUID = "";
+                response.Result = false;
+                return response;
+            }
+
+            if (!is_valid_url(request.HangupUrl))
+                response.Message += "Hangup URL is not Valid";
+            else if (!is_valid_url(request.RingUrl))
+                response.Message += "Ring URL is not Valid";
+            else
+            {
+                CallRequest call_request = this._prepare_call_request(request.From, request.To, request.ExtraDialString, request.Gateways, request.GatewayCodecs, request.GatewayTimeouts, request.GatewayRetries, request.SendDigits, request.TimeLimit, request.HangupOnRing, request.AnswerUrl, request.RingUrl, request.HangupUrl);
+                string uuid = call_request.request_uuid;
+
+                // REGISTER THIS REQUEST INTO THE QUEUE, ALONG WITH ITS UUID
+                inboundsocket.call_requests[uuid] = call_request;
+
+                if (inboundsocket.spawn_originate(uuid))
+                {
+                    response.Message = "Call Request Executed Successfully";
+                    response.Result = true;
+                }
+            }
+
+            return response;
+        }
+
+        PostBulkCallResponse BulkCall(PostBulkCallRequest request)
+        {
+            PostBulkCallResponse response = new PostBulkCallResponse();
+            return response;
+        }
+
+        #endregion
+
+        #region HangUpCall
+
+        PostHangUpResponse HangUpCall(PostHangUpRequest request)
+        {
+            PostHangUpResponse response = new PostHangUpResponse();
+            return response;
+        }
+
+        #endregion
+
+        #region Transfer call
+
+        PostTransferResponse TransferCall(PostTransferRequest request)
+        {
+            PostTransferResponse response = new PostTransferResponse();
+            return response;
+        }
+        #endregion
+
+        #region HangUp ALL Call
+
+        PostHangUpAllResponse HangUpAllCall(PostHangUpAllCallRequest request)
+        {
+            PostHangUpAllResponse response = new PostHangUpAllResponse();
+            return response;
+        }
+        #endregion
+
+        #region Scheduled Call HangUp
+
+        PostScheduleHangUpResponse ScheduleHangUpCall(PostScheduleHangUpRequest request)
+        {
+            PostScheduleHangUpResponse response = new PostScheduleHangUpResponse();
+            return response;
+        }
+        #endregion
+
+        #region Cancel Scheduled Call Hangup
+
+        PostCancelScheduledHangUpResponse CancelScheduleHangUpCall(PostCancelScheduledHangUpRequest request)
+        {
+            PostCancelScheduledHangUpResponse response = new PostCancelScheduledHangUpResponse();
+            return response;
+        }
+        #endregion
+    }
+}
