@@ -587,6 +587,32 @@ namespace VSSPELL6Lib
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Unadvises every sink still in the list and releases the connection point, leaving both
+        /// fields null as after the last remove. Nothing thrown here leaves Dispose.
+        /// </summary>
+        public void Finalize()
+        {
+            lock (this)
+            {
+                try
+                {
+                    if (m_ConnectionPoint == null) return;
+                    foreach (_IVSSpellEvents_SinkHelper tempSinkHelper in m_aEventSinkHelpers)
+                    {
+                        try { m_ConnectionPoint.Unadvise(tempSinkHelper.m_dwCookie); } catch (Exception) { }
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                }
+                catch (Exception) { }
+                finally
+                {
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
+        }
+
         #region Private instances of this object.
 
         private IConnectionPointContainer m_ConnectionPointContainer;
