@@ -74,7 +74,7 @@ namespace Meltaren.Agbara.API
                 string jobUUID = Guid.NewGuid().ToString();
                 // Schedules uuid_kill TimeToHangUp seconds ahead, e.g. 30 gives "+30"; the job id
                 // is a fresh GUID so schedules never collide.
-                APIResponse response = (APIResponse)socket.APICommand(string.Format("sched_api {0} +{1} uuid_kill {2} ALLOTTED_TIMEOUT", jobUUID, TimeToHangUp, CallUUID));
+                APIResponse response = (APIResponse)socket.APICommand(string.Format("sched_api +{1} {0} uuid_kill {2} ALLOTTED_TIMEOUT", jobUUID, TimeToHangUp, CallUUID));
             }
 
         }

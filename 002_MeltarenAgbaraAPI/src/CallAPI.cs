@@ -65,6 +65,7 @@ namespace Meltaren.Agbara.API
             socket.OnCHANNEL_HANGUP += new EventSocket.EventHandlers(ON_CHANNEL_HANGUP);
             socket.OnCALL_UPDATE += new EventSocket.EventHandlers(OnCALL_UPDATE);
             socket.OnCHANNEL_PARK += new EventSocket.EventHandlers(OnCHANNEL_PARK);
+            socket.OnCallHangup += (sender, hangupEvent) => { if (OnCallHangup != null) OnCallHangup(this, hangupEvent); };
 
             // StartNew returns at once; connect and serve failures happen on worker threads and
             // are never caught by this try.
@@ -160,15 +161,14 @@ namespace Meltaren.Agbara.API
             if (!string.IsNullOrEmpty(send_digits)) anothers.Append(string.Format("execute_on_answer='send_dtmf {0}',", _clean_dial_value(send_digits)));
 
             int call_timelimit = 0;
-            // Unparsable input becomes -1 here and 0 in the VOIP path; both skip the limit, but
-            // the value is passed to each Gateway as given.
+            // Unparsable input becomes -1 here and 0 in the VOIP path; both skip the limit.
             if (!Int32.TryParse(time_limit, out call_timelimit)) call_timelimit = -1;
             if (call_timelimit > 0)
             {
                 sched_hangup_id = Guid.NewGuid().ToString();
                 // The hangup is scheduled at answer, not at dial, so ringing time does not count;
                 // the schedule id is stored so the job can be found later.
-                anothers.Append(string.Format("api_on_answer='sched_api {0} +{1} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
+                anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
                                                                              sched_hangup_id,    time_limit,                                         request_uuid));
                 anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
@@ -186,7 +186,7 @@ namespace Meltaren.Agbara.API
 
                 try { codec                     = _codecs.Dequeue(); } catch(Exception e) { codec = "" ; }
                 // A non-numeric retry value falls back to one try and a non-numeric timeout to 60
-                // seconds. The timeout is not passed to Gateway.
+                // seconds, the gateway's originate timeout.
                 try { retry                     = Int32.Parse(_retries.Dequeue()); } catch (Exception e) { retry = 1; }
                 try { timeout                   = Int32.Parse(_timeouts.Dequeue()); } catch (Exception e) { timeout = 60; }
 
@@ -194,7 +194,7 @@ namespace Meltaren.Agbara.API
                 // retries 2|1 give A, A, B.
                 for (int i = 1; i <= retry; i++)
                 {
-                    var gateway                 = new Gateway(request_uuid, to, device, codec, call_timelimit.ToString(), anothers.ToString());
+                    var gateway                 = new Gateway(request_uuid, to, device, codec, timeout.ToString(), anothers.ToString());
                     _gateways.Enqueue(gateway);
                 }
             }
@@ -259,7 +259,7 @@ namespace Meltaren.Agbara.API
             if (call_timelimit > 0)
             {
                 sched_hangup_id = Guid.NewGuid().ToString();
-                anothers.Append(string.Format("api_on_answer='sched_api {0} +{1} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
+                anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
                                                                              sched_hangup_id, time_limit, request_uuid));
                 anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
@@ -279,7 +279,7 @@ namespace Meltaren.Agbara.API
 
                for (int i = 1; i <= retry; i++)
                {
-                   var gateway = new Gateway(request_uuid, to, device, codec, call_timelimit.ToString(), anothers.ToString());
+                   var gateway = new Gateway(request_uuid, to, device, codec, timeout.ToString(), anothers.ToString());
                    _gateways.Enqueue(gateway);
                }
            }
@@ -346,6 +346,7 @@ namespace Meltaren.Agbara.API
         //Event Handlers
         private void OnCHANNEL_PARK(Event ev)
         {
+            set_state_flag(ev.get_header("variable_agbara_request_uuid", ""), "Answered");
             // Answer is reported on park with no direction or request-id check, so any parked
             // channel raises it.
             if (OnCallAnswer != null)
@@ -374,6 +375,7 @@ namespace Meltaren.Agbara.API
             
             if (!string.IsNullOrEmpty(request_uuid) && call_direction == "outbound")
             {
+                set_state_flag(request_uuid, "Ringing");
                 string to           = ev.get_header("Caller-Destination-Number", "");
                 string from         = ev.get_header("Caller-Caller-ID-Number", "");
                 if (OnCallRinging != null)
@@ -391,6 +393,7 @@ namespace Meltaren.Agbara.API
 
             if (!string.IsNullOrEmpty(request_uuid) && call_direction == "outbound")
             {
+                set_state_flag(request_uuid, "EarlyMedia");
                 string to = ev.get_header("Caller-Destination-Number", "");
                 string from = ev.get_header("Caller-Caller-ID-Number", "");
                 if (OnCallRinging != null)
@@ -399,6 +402,12 @@ namespace Meltaren.Agbara.API
                     handler(this, new RingingEvent(request_uuid, call_direction, to, "Ringing", from));
                 }
             }
+        }
+
+        private void set_state_flag(string request_uuid, string state)
+        {
+            CallRequest request;
+            if (socket._callRequests.TryGetValue(request_uuid, out request)) request.state_flag = state;
         }
 
         private void ON_CHANNEL_HANGUP(Event ev)
@@ -422,9 +431,9 @@ namespace Meltaren.Agbara.API
                 return;
             }
 
-            // A hangup with gateways still queued is a failed attempt that another gateway may
-            // follow, so no hangup event is raised yet.
-            if (request.gateways.Count == 0)
+            // A hangup with gateways still queued, on a call that never rang, is a failed attempt
+            // that another gateway may follow, so no hangup event is raised yet.
+            if (request.gateways.Count == 0 || !string.IsNullOrEmpty(request.state_flag))
             {
                 HangupComplete(request_uuid, call_uuid, hangup_cause, ev);
             }
