@@ -35,6 +35,7 @@ public class Telephony
         Switch.RecordMs = 0;
         OnAnswer = onAnswer ?? (e => e.HangUp());
         lock (Switch.Log) Switch.Log.Clear();
+        Switch.Calls.Clear();
     }
 
     /// <summary>The events of one request, once its hangup came (or after ten seconds).</summary>

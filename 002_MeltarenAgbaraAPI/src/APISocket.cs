@@ -157,31 +157,10 @@ namespace Meltaren.Agbara.API
                 return false;
             }
 
-            StringBuilder str = new StringBuilder();
-            str.Append("agbara_app=true,");
-            
-            if (!string.IsNullOrEmpty(gw.timeout))
-            {
-                str.Append(string.Format("originate_timeout={0},", gw.timeout));
-            }
-
-            str.Append("ignore_early_media=true,");
-
-            if (!string.IsNullOrEmpty(gw.codecs))
-            {
-                str.Append(string.Format("absolute_codec_string={0}", gw.codecs));
-            }
-
-
-
             // The answered leg is parked so the call can be driven afterwards.
             string xferuuid = string.Format("'park' inline");
 
-
-            // For example extra "x=1", timeout 30, gateway "gw1", number "123" gives "originate
-            // [x=1,agbara_app=true,originate_timeout=30,ignore_early_media=true,]gw1/123 'park'
-            // inline".
-            string dial_str = string.Format("originate [{0},{1}]{2}/{3} {4}", gw.extra_dial_string, str, gw.gw, gw.to, xferuuid);
+            string dial_str = string.Format("originate {0} {1}", DialString(gw), xferuuid);
 
             BgApiResponse bg = (BgApiResponse)Task<Event>.Factory.StartNew(() => BgAPICommand(dial_str)).Result;
 
@@ -201,6 +180,31 @@ namespace Meltaren.Agbara.API
             }
 
             return ret;
+        }
+
+        /// <summary>
+        /// One gateway attempt as the switch dials it, for originate and bridge alike. For example
+        /// extra "x=1", timeout 30, gateway "gw1", number "123" gives
+        /// "[x=1,agbara_app=true,originate_timeout=30,ignore_early_media=true,]gw1/123".
+        /// </summary>
+        internal string DialString(Gateway gw)
+        {
+            StringBuilder str = new StringBuilder();
+            str.Append("agbara_app=true,");
+            
+            if (!string.IsNullOrEmpty(gw.timeout))
+            {
+                str.Append(string.Format("originate_timeout={0},", gw.timeout));
+            }
+
+            str.Append("ignore_early_media=true,");
+
+            if (!string.IsNullOrEmpty(gw.codecs))
+            {
+                str.Append(string.Format("absolute_codec_string={0}", gw.codecs));
+            }
+
+            return string.Format("[{0},{1}]{2}/{3}", gw.extra_dial_string, str, gw.gw, gw.to);
         }
 
         private void HangupComplete(string request_uuid, string call_uuid, string reason, Event ev)

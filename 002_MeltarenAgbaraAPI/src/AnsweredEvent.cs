@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Meltaren.Agbara.Core.FreeSwitch;
 using Meltaren.Agbara.API.Model;
 using Meltaren.Agbara.API.Util;
@@ -14,6 +15,7 @@ namespace Meltaren.Agbara.API
     public class AnsweredEvent
     {
         private APISocket socket;
+        internal CallAPI api;
 
         public string RequestUUID { get; set; }
         public string CallUUID { get; set; }
@@ -55,10 +57,22 @@ namespace Meltaren.Agbara.API
 
         public void DialPSTN(List<PstnCallRequest> Numbers)
         {
+            Bridge(Numbers.Select(n => api._prepare_call_request(n.From, n.To, "", n.SendDigits, n.TimeLimit, n.HangupOnRing)));
         }
 
         public void DialSIP(List<SipCallRequest> Addresses)
         {
+            Bridge(Addresses.Select(a => api._prepare_voipcall_request(a.From, a.To, "", a.SendDigits, a.TimeLimit, a.HangupOnRing)));
+        }
+
+        /// <summary>
+        /// Bridges this call to the first gateway attempt of the requests that answers, tried in
+        /// order, and returns once that leg has ended.
+        /// </summary>
+        private void Bridge(IEnumerable<CallRequest> requests)
+        {
+            socket.bridge(string.Join("|", requests.SelectMany(r => r.gateways).Select(socket.DialString)), CallUUID, true);
+            socket.WaitForAction();
         }
 
         public void HangUp(int TimeToHangUp = 0)

@@ -102,7 +102,7 @@ namespace Meltaren.Agbara.API
             return new string(value.Where(c => "',{}[]\r\n ".IndexOf(c) < 0).ToArray());
         }
 
-        private CallRequest _prepare_call_request(string caller_id, string to, string extra_dial_string, string send_digits, string time_limit, string hangup_on_ring)
+        internal CallRequest _prepare_call_request(string caller_id, string to, string extra_dial_string, string send_digits, string time_limit, string hangup_on_ring)
         {
             Queue<Gateway> _gateways            = new Queue<Gateway>();
             Queue<string> _retries              = new Queue<string>();
@@ -205,7 +205,7 @@ namespace Meltaren.Agbara.API
         /// <summary>
         /// Same as _prepare_call_request but reads the VOIP settings.
         /// </summary>
-        private CallRequest _prepare_voipcall_request(string caller_id, string to, string extra_dial_string, string send_digits, string time_limit, string hangup_on_ring)
+        internal CallRequest _prepare_voipcall_request(string caller_id, string to, string extra_dial_string, string send_digits, string time_limit, string hangup_on_ring)
         {
             Queue<Gateway> _gateways = new Queue<Gateway>();
             Queue<string> _retries = new Queue<string>();
@@ -360,7 +360,7 @@ namespace Meltaren.Agbara.API
                 // Copying the delegate first means a handler removed on another thread between the
                 // check and the call does not cause a null call.
                 AnsweredEventHandler handler =OnCallAnswer;
-                handler(this, new AnsweredEvent(request_uuid, call_uuid, call_dir, to, "answer", from, socket));
+                handler(this, new AnsweredEvent(request_uuid, call_uuid, call_dir, to, "answer", from, socket) { api = this });
             }
         }
 

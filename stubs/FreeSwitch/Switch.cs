@@ -364,6 +364,7 @@ namespace FreeSwitchStub
                 Call leg = Leg(target);
                 if (DownGateways.Contains(leg.Gateway)) continue;
                 Calls[leg.Uuid] = leg;
+                Answer(leg);
                 call.Vars["last_bridge_to"] = leg.Uuid;
                 call.Vars["originate_disposition"] = "SUCCESS";
                 Thread.Sleep(TalkMs);
