@@ -25,6 +25,7 @@ public class Telephony
         Api.OnCallRinging += (s, e) => Events.Enqueue(e);
         Api.OnCallAnswer += (s, e) => { Events.Enqueue(e); OnAnswer(e); };
         Api.OnCallHangup += (s, e) => Events.Enqueue(e);
+        Meltaren.AgbaraVOIP.Program.Start();
     }
 
     /// <summary>Resets the stand-in's settings for a test.</summary>

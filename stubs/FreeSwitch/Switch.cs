@@ -151,7 +151,12 @@ namespace FreeSwitchStub
                 case "bgapi":
                     string job = Guid.NewGuid().ToString();
                     Send(c, string.Format("Content-Type: command/reply\nReply-Text: +OK Job-UUID: {0}\nJob-UUID: {0}\n", job));
-                    Task.Run(() => Fire(null, "BACKGROUND_JOB", new Dictionary<string, string> { { "Job-UUID", job }, { "Job-Command", rest.Split(' ')[0] }, { "Job-Command-Arg", rest.Substring(rest.IndexOf(' ') + 1) } }, Api(rest) + "\n"));
+                    Task.Run(() =>
+                    {
+                        string output = Api(rest);
+                        Note("job " + job + ": " + output);
+                        Fire(null, "BACKGROUND_JOB", new Dictionary<string, string> { { "Job-UUID", job }, { "Job-Command", rest.Split(' ')[0] }, { "Job-Command-Arg", rest.Substring(rest.IndexOf(' ') + 1) } }, output + "\n");
+                    });
                     break;
                 case "sendmsg":
                     Call call;
@@ -207,6 +212,11 @@ namespace FreeSwitchStub
         /// <summary>Runs an api command and gives its output.</summary>
         public string Api(string command)
         {
+            try { return Run(command); } catch (Exception) { return "-ERR invalid arguments"; }
+        }
+
+        string Run(string command)
+        {
             string[] a = command.Split(' ');
             Call call;
             switch (a[0])
@@ -217,7 +227,7 @@ namespace FreeSwitchStub
                     CancellationTokenSource cts = new CancellationTokenSource();
                     schedules[a[2]] = cts;
                     string later = string.Join(" ", a.Skip(3));
-                    Task.Delay(int.Parse(a[1].TrimStart('+')) * 1000, cts.Token).ContinueWith(t => { Note("scheduled: " + later); Api(later); }, TaskContinuationOptions.NotOnCanceled);
+                    Task.Delay(int.Parse(a[1].TrimStart('+')) * 1000, cts.Token).ContinueWith(t => { schedules.TryRemove(a[2], out cts); Note("scheduled: " + later); Api(later); }, TaskContinuationOptions.NotOnCanceled);
                     return "+OK Added: " + Interlocked.Increment(ref scheduled);
                 case "sched_del":
                     CancellationTokenSource found;

@@ -4,19 +4,28 @@ using System.Text;
 using Meltaren.AgbaraVOIP.Rest.Util;
 using Meltaren.AgbaraVOIP.Rest.Model;
 using System.Web;
-using Meltaren.AgbaraVOIP.Rest.Exceptions;
 using Meltaren.AgbaraVOIP.FreeSwitch;
 using Nancy;
-using Nancy.Helpers;
 using Nancy.ModelBinding;
-using Meltaren.AgbaraVOIP.Library.Configurations;
-using Nancy.IO;
+using Gateway = Meltaren.Agbara.API.Util.Gateway;
 
 namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
 {
-    public class RestApi56
+    public class RestApi56 : NancyModule
     {
-        internal RESTInboundSocket inboundsocket;
+        /// <summary>Set by the start; Nancy builds a module for each request, and all share it.</summary>
+        internal static RESTInboundSocket inboundsocket;
+
+        public RestApi56()
+        {
+            Post["/Call"] = _ => Call(this.Bind<PostCallRequest>());
+            Post["/BulkCall"] = _ => BulkCall(this.Bind<PostBulkCallRequest>());
+            Post["/HangUpCall"] = _ => HangUpCall(this.Bind<PostHangUpRequest>());
+            Post["/TransferCall"] = _ => TransferCall(this.Bind<PostTransferRequest>());
+            Post["/HangUpAllCall"] = _ => HangUpAllCall(this.Bind<PostHangUpAllCallRequest>());
+            Post["/ScheduleHangUpCall"] = _ => ScheduleHangUpCall(this.Bind<PostScheduleHangUpRequest>());
+            Post["/CancelScheduleHangUpCall"] = _ => CancelScheduleHangUpCall(this.Bind<PostCancelScheduledHangUpRequest>());
+        }
 
         #region Call
 
@@ -74,15 +83,15 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
             string uuid = request_uuid.ToString();
 
             // Store request UUID
-            call_vars.Append("agbaravoip_request_uuid=" + uuid);
+            call_vars.Append("agbaravoip_request_uuid=" + uuid + ",");
 
-            call_vars.AppendFormat("agbaravoip_answer_url={0}", answer_url);
+            call_vars.AppendFormat("agbaravoip_answer_url={0},", answer_url);
 
-            call_vars.AppendFormat("origination_caller_id_number={0}", caller_id);
+            call_vars.AppendFormat("origination_caller_id_number={0},", caller_id);
 
             // PLACE THE EXTRA DIAL STRING IN THE B-LEG (USED IN FMC)
             if (!string.IsNullOrEmpty(extra_dial_string))
-                call_vars.Append(extra_dial_string);
+                call_vars.Append(extra_dial_string + ",");
 
             // CHECK IF THE HANGUP-ON-RING IS SET
             int _hangup_on_ring = 0;
@@ -90,13 +99,13 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
                 _hangup_on_ring = -1;
 
             if (_hangup_on_ring == 0)
-                call_vars.Append("execute_on_ring='hangup ORIGINATOR_CANCEL'");
+                call_vars.Append("execute_on_ring='hangup ORIGINATOR_CANCEL',");
             else if (_hangup_on_ring > 0)
-                call_vars.AppendFormat("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL'", _hangup_on_ring);
+                call_vars.AppendFormat("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL',", _hangup_on_ring);
 
             // CHECK IF THE SEND-DIGITS IS SET
             if (!string.IsNullOrEmpty(send_digits))
-                call_vars.AppendFormat("execute_on_answer='send_dtmf {0}'", send_digits);
+                call_vars.AppendFormat("execute_on_answer='send_dtmf {0}',", send_digits);
 
             // CHECK IF THE TIME LIMIT IS SET (min = -1)
             int _time_limit = 0;
@@ -106,13 +115,13 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
             if (_time_limit > 0)
             {
                 sched_id = Guid.NewGuid().ToString();
-                call_vars.AppendFormat("api_on_answer='sched_api {0} +{1} hupall ALLOTTED_TIMEOUT agbaravoip_request_uuid {2}'",
+                call_vars.AppendFormat("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbaravoip_request_uuid {2}',",
                     sched_id, time_limit, uuid);
 
-                call_vars.AppendFormat("agbaravoip_sched_hangup_id={0}", sched_id);
+                call_vars.AppendFormat("agbaravoip_sched_hangup_id={0},", sched_id);
             }
 
-            string vars = string.Join(",", new object[] { call_vars });
+            string vars = call_vars.ToString().TrimEnd(',');
 
             // CREATE CALL STRINGS (COMMA-SEPARATED IF MORE THAN ONE)
             foreach (string gateway in gateway_list)
@@ -149,7 +158,7 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
 
                 for (int _index = 1; _index <= _gw_retry; _index++)
                 {
-                    Gateway _gateway = new Gateway(uuid, to, gateway, _gw_codec, _time_limit.ToString(), extra_dial_string);
+                    Gateway _gateway = new Gateway(uuid, to, gateway, _gw_codec, _gw_timeout.ToString(), vars);
                     gateways.Push(_gateway);
                 }
             }
@@ -207,6 +216,7 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
                 {
                     response.Message = "Call Request Executed Successfully";
                     response.Result = true;
+                    response.RequestUUID = uuid;
                 }
             }
 
@@ -216,6 +226,23 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostBulkCallResponse BulkCall(PostBulkCallRequest request)
         {
             PostBulkCallResponse response = new PostBulkCallResponse();
+            if (string.IsNullOrEmpty(request.To) || string.IsNullOrEmpty(request.Delimiter))
+            {
+                response.Message = "Mandatory Parameters Missing";
+                return response;
+            }
+
+            // EACH NUMBER IS PLACED AS ITS OWN CALL; THE FIRST THAT FAILS STOPS THE REST
+            foreach (string to in request.To.Split(new string[] { request.Delimiter }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                request.To = to;
+                PostCallResponse call = Call(request);
+                response.Message = call.Message;
+                response.Result = call.Result;
+                if (!call.Result)
+                    break;
+                response.RequestUUIDs.Add(call.RequestUUID);
+            }
             return response;
         }
 
@@ -226,6 +253,20 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostHangUpResponse HangUpCall(PostHangUpRequest request)
         {
             PostHangUpResponse response = new PostHangUpResponse();
+            string output;
+            if (!string.IsNullOrEmpty(request.CallUUID))
+                output = api("uuid_kill " + request.CallUUID);
+            else if (!string.IsNullOrEmpty(request.RequestUUID))
+            {
+                // NO GATEWAY IS DIALLED FOR THIS REQUEST ANY MORE
+                CallRequest dropped;
+                inboundsocket.call_requests.TryRemove(request.RequestUUID, out dropped);
+                output = api("hupall NORMAL_CLEARING agbaravoip_request_uuid " + request.RequestUUID);
+            }
+            else
+                output = "Mandatory Parameters Missing";
+            response.Result = output.StartsWith("+OK");
+            response.Message = response.Result ? "Hangup Call Executed" : output;
             return response;
         }
 
@@ -236,6 +277,11 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostTransferResponse TransferCall(PostTransferRequest request)
         {
             PostTransferResponse response = new PostTransferResponse();
+            string output = "Mandatory Parameters Missing";
+            if (!string.IsNullOrEmpty(request.CallUUID) && !string.IsNullOrEmpty(request.Destination))
+                output = api(string.Format("uuid_transfer {0} {1}", request.CallUUID, request.Destination));
+            response.Result = output.StartsWith("+OK");
+            response.Message = response.Result ? "Transfer Call Executed" : output;
             return response;
         }
         #endregion
@@ -245,6 +291,10 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostHangUpAllResponse HangUpAllCall(PostHangUpAllCallRequest request)
         {
             PostHangUpAllResponse response = new PostHangUpAllResponse();
+            inboundsocket.call_requests.Clear();
+            string output = api("hupall NORMAL_CLEARING");
+            response.Result = output.StartsWith("+OK");
+            response.Message = response.Result ? "Hangup All Calls Executed" : output;
             return response;
         }
         #endregion
@@ -254,6 +304,13 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostScheduleHangUpResponse ScheduleHangUpCall(PostScheduleHangUpRequest request)
         {
             PostScheduleHangUpResponse response = new PostScheduleHangUpResponse();
+            string sched_id = Guid.NewGuid().ToString();
+            string output = "Mandatory Parameters Missing";
+            if (!string.IsNullOrEmpty(request.CallUUID) && !string.IsNullOrEmpty(request.Time))
+                output = api(string.Format("sched_api +{0} {1} uuid_kill {2} ALLOTTED_TIMEOUT", request.Time, sched_id, request.CallUUID));
+            response.Result = output.StartsWith("+OK");
+            response.Message = response.Result ? "Scheduled Hangup Executed" : output;
+            response.ScheduleId = response.Result ? sched_id : "";
             return response;
         }
         #endregion
@@ -263,7 +320,18 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
         PostCancelScheduledHangUpResponse CancelScheduleHangUpCall(PostCancelScheduledHangUpRequest request)
         {
             PostCancelScheduledHangUpResponse response = new PostCancelScheduledHangUpResponse();
+            string output = "Mandatory Parameters Missing";
+            if (!string.IsNullOrEmpty(request.ScheduleId))
+                output = api("sched_del " + request.ScheduleId);
+            response.Result = output.StartsWith("+OK");
+            response.Message = response.Result ? "Scheduled Hangup Cancelled" : output;
             return response;
+        }
+
+        /// <summary>Runs an api command on the switch and gives its output.</summary>
+        string api(string command)
+        {
+            return inboundsocket.APICommand(command).body.Trim();
         }
         #endregion
     }
