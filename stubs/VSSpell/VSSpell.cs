@@ -18,11 +18,10 @@ namespace VSSPELL6Lib.Stubs
 
         /// <summary>The text CheckText checks; words changed through the ChangeAll list are replaced in it.</summary>
         public string Text { get; set; } = "";
-        public object DialogFont { get; private set; }
         public int SinkCount { get { return sinks.Count; } }
 
         public void About() { }
-        public void let_DialogFont(stdole.IFontDisp pVal) { DialogFont = pVal; }
+        public void let_DialogFont(stdole.IFontDisp pVal) { }
         public string get_IgnoreAll(int Index) { return ignoreAll[Index]; }
         public string get_ChangeAll(int Index) { return changeAll[Index]; }
         public string get_ChangeAllTo(int Index) { return changeAllTo[Index]; }
