@@ -183,11 +183,12 @@ namespace Meltaren.Agbara.API
         }
 
         /// <summary>
-        /// One gateway attempt as the switch dials it, for originate and bridge alike. For example
+        /// One gateway attempt as the switch dials it, for originate and bridge, and for the REST
+        /// server's originate too. For example
         /// extra "x=1", timeout 30, gateway "gw1", number "123" gives
         /// "[x=1,agbara_app=true,originate_timeout=30,ignore_early_media=true,]gw1/123".
         /// </summary>
-        internal string DialString(Gateway gw)
+        public static string DialString(Gateway gw)
         {
             StringBuilder str = new StringBuilder();
             str.Append("agbara_app=true,");

@@ -71,7 +71,7 @@ namespace Meltaren.Agbara.API
         /// </summary>
         private void Bridge(IEnumerable<CallRequest> requests)
         {
-            socket.bridge(string.Join("|", requests.SelectMany(r => r.gateways).Select(socket.DialString)), CallUUID, true);
+            socket.bridge(string.Join("|", requests.SelectMany(r => r.gateways).Select(APISocket.DialString)), CallUUID, true);
             socket.WaitForAction();
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Gateway = Meltaren.Agbara.API.Util.Gateway;
+using Meltaren.Agbara.API;
 using Meltaren.Agbara.Core.FreeSwitch;
 using Meltaren.AgbaraVOIP.Rest.Util;
 
@@ -34,9 +35,7 @@ namespace Meltaren.AgbaraVOIP.FreeSwitch
                 return false;
             }
             Gateway gw = request.gateways.Pop();
-            string options = string.Format("agbaravoip_app=true,originate_timeout={0},ignore_early_media=true", gw.timeout);
-            if (!string.IsNullOrEmpty(gw.codecs)) options += ",absolute_codec_string=" + gw.codecs;
-            BgApiResponse bg = BgAPICommand(string.Format("originate [{0},{1}]{2}/{3} 'park' inline", gw.extra_dial_string, options, gw.gw, gw.to));
+            BgApiResponse bg = BgAPICommand(string.Format("originate {0} 'park' inline", APISocket.DialString(gw)));
             if (!bg.IsSuccess() || string.IsNullOrEmpty(bg.GetJobUUID())) return false;
             bk_jobs[bg.GetJobUUID()] = request_uuid;
             return true;

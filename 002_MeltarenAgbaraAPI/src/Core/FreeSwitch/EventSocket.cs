@@ -168,9 +168,9 @@ namespace Meltaren.Agbara.Core.FreeSwitch
             return send(("sendmsg " + uuid).Trim() + "\n" + msg + (lock_ ? "\nevent-lock: true" : ""));
         }
 
-        private Event set_terminators(string terminators, string uuid, bool lock_)
+        private void set_terminators(string terminators, string uuid, bool lock_)
         {
-            return string.IsNullOrEmpty(terminators) ? null : execute("set", "playback_terminators=" + terminators, uuid, lock_);
+            if (!string.IsNullOrEmpty(terminators)) execute("set", "playback_terminators=" + terminators, uuid, lock_);
         }
 
         public Event playback(string filename, string terminators = "", string uuid = "", bool lock_ = true)
