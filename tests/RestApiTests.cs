@@ -64,10 +64,14 @@ public class RestApiTests
     }
 
     [Fact]
-    public void MissingFieldIsAnswered()
+    public void MissingFieldOrFailedCallIsAnswered()
     {
         JsonElement r = Post("Call", "From", "5551000", "To", "5552000", "Gateways", "gwA");
         Answers(r, "Mandatory Parameters Missing", false);
+        Assert.Equal("", r.GetProperty("RequestUUID").GetString());
+        // No retry leaves no gateway attempt to dial.
+        r = Post("Call", "From", "5551000", "To", "5552000", "Gateways", "gwA", "GatewayRetries", "0", "AnswerUrl", "http://127.0.0.1/answer");
+        Answers(r, "Call Request Failed", false);
         Assert.Equal("", r.GetProperty("RequestUUID").GetString());
         Answers(Post("TransferCall", "CallUUID", "x"), "Mandatory Parameters Missing", false);
         Assert.Equal(0, t.Logged("uuid_transfer"));
@@ -127,10 +131,13 @@ public class RestApiTests
 public class AccountRepositoryTests
 {
     [Fact]
-    public void AuthenticatesAndGivesAnAccount()
+    public void AuthenticatesOnlyTheConfiguredAccount()
     {
         Meltaren.AgbaraVOIP.Model.Interface.IAccountRepository accounts = new Meltaren.AgbaraVOIP.ApiServer.Storage.AccountRepository();
-        Assert.True(accounts.Authenticate("id", "token"));
-        Assert.NotNull(accounts.GetAccount("id", "token"));
+        Assert.True(accounts.Authenticate("TestId", "TestToken"));
+        Assert.NotNull(accounts.GetAccount("TestId", "TestToken"));
+        Assert.False(accounts.Authenticate("TestId", "token"));
+        Assert.False(accounts.Authenticate("", ""));
+        Assert.Null(accounts.GetAccount("id", "TestToken"));
     }
 }

@@ -34,7 +34,7 @@ namespace Meltaren.AgbaraVOIP.FreeSwitch
                 call_requests.TryRemove(request_uuid, out request);
                 return false;
             }
-            Gateway gw = request.gateways.Pop();
+            Gateway gw = request.gateways.Dequeue();
             BgApiResponse bg = BgAPICommand(string.Format("originate {0} 'park' inline", APISocket.DialString(gw)));
             if (!bg.IsSuccess() || string.IsNullOrEmpty(bg.GetJobUUID())) return false;
             bk_jobs[bg.GetJobUUID()] = request_uuid;

@@ -1,6 +1,6 @@
 namespace Meltaren.AgbaraVOIP.Model
 {
-    /// <summary>An account of the REST API; AccountRepository hands out empty ones.</summary>
+    /// <summary>An account of the REST API; AccountRepository hands one out to the configured credentials only.</summary>
     public class Account
     {
     }

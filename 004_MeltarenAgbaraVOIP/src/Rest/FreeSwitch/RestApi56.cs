@@ -33,7 +33,7 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
 
         private CallRequest _prepare_call_request(string caller_id, string to, string extra_dial_string, string gw, string gw_codecs, string gw_timeouts, string gw_retries, string send_digits, string time_limit, string hangup_on_ring, string answer_url, string ring_url, string hangup_url)
         {
-            Stack<Gateway> gateways = new Stack<Gateway>();
+            Queue<Gateway> gateways = new Queue<Gateway>();
             Queue<string> retries = new Queue<string>();
             Queue<string> codecs = new Queue<string>();
             Queue<string> timeouts = new Queue<string>();
@@ -159,7 +159,7 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
                 for (int _index = 1; _index <= _gw_retry; _index++)
                 {
                     Gateway _gateway = new Gateway(uuid, to, gateway, _gw_codec, _gw_timeout.ToString(), vars);
-                    gateways.Push(_gateway);
+                    gateways.Enqueue(_gateway);
                 }
             }
 
@@ -217,6 +217,12 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
                     response.Message = "Call Request Executed Successfully";
                     response.Result = true;
                     response.RequestUUID = uuid;
+                }
+                else
+                {
+                    response.Message = "Call Request Failed";
+                    response.Result = false;
+                    response.RequestUUID = "";
                 }
             }
 

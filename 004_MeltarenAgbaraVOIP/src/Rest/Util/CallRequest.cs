@@ -10,17 +10,15 @@ namespace Meltaren.AgbaraVOIP.Rest.Util
     public class CallRequest
     {
         public string request_uuid { get; set; }
-        public Stack<Gateway> gateways { get; set; }
+        public Queue<Gateway> gateways { get; set; }
         public string answer_url { get; set; }
         public string ring_url { get; set; }
         public string hangup_url { get; set; }
 
-        public CallRequest(string request_uuid, Stack<Gateway> gateways, string answer_url, string ring_url, string hangup_url)
+        public CallRequest(string request_uuid, Queue<Gateway> gateways, string answer_url, string ring_url, string hangup_url)
         {
             this.request_uuid = request_uuid;
-            // The attempts were pushed in the order given; a stack built from that stack turns
-            // them round, so the first gateway given is popped first.
-            this.gateways = new Stack<Gateway>(gateways);
+            this.gateways = gateways;
             this.answer_url = answer_url;
             this.ring_url = ring_url;
             this.hangup_url = hangup_url;
