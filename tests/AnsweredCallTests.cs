@@ -84,15 +84,32 @@ public class AnsweredCallTests
     [Fact]
     public void HangUpAtOnceOrLater()
     {
-        HangUpEvent now = Answered(e => { e.Conference(); e.HangUp(); }).OfType<HangUpEvent>().Single();
+        HangUpEvent now = Answered(e => e.HangUp()).OfType<HangUpEvent>().Single();
         Assert.Equal("NORMAL_CLEARING", now.HangupCause);
-        Assert.Equal(1, t.Logged("execute-app-name: conference"));
 
+        // The call stays in its conference until the scheduled hangup ends it.
         Stopwatch watch = Stopwatch.StartNew();
-        HangUpEvent later = Answered(e => e.HangUp(2)).OfType<HangUpEvent>().Single();
+        HangUpEvent later = Answered(e => { e.HangUp(2); e.Conference(); watch.Stop(); }).OfType<HangUpEvent>().Single();
         Assert.Equal("ALLOTTED_TIMEOUT", later.HangupCause);
         Assert.True(watch.ElapsedMilliseconds >= 2000);
         Assert.Equal(1, t.Logged("api sched_api +2 "));
+        Assert.Equal(1, t.Logged("execute-app-name: conference | execute-app-arg: " + later.CallUUID));
+    }
+
+    [Fact]
+    public void ActionsOnACallThatHungUpReturnAtOnce()
+    {
+        Answered(e =>
+        {
+            t.Switch.Hangup(t.Switch.Calls[e.CallUUID], "NORMAL_CLEARING");
+            results.Add(e.Play("/sounds/hello.wav"));
+            results.Add(e.GetDigit());
+            results.Add(e.Record(true).Result);
+            e.Speak("hello");
+            e.Wait(1);
+            results.Add("returned");
+        });
+        Assert.Equal(new object[] { false, -1, false, "returned" }, results);
     }
 
     [Fact]

@@ -10,7 +10,7 @@ namespace Meltaren.Agbara.API
 {
     /// <summary>
     /// Wraps one answered call and drives it through the shared APISocket; each blocking method
-    /// waits for the matching execute-complete event before returning.
+    /// that the switch took waits for the matching execute-complete event before returning.
     /// </summary>
     public class AnsweredEvent
     {
@@ -43,8 +43,8 @@ namespace Meltaren.Agbara.API
         {
             Event response = socket.playback(filename, terminatorKey, CallUUID, true);
             // Blocks until the next queued execute-complete event, so calls on one socket must not
-            // overlap or they take each other's events.
-            Event playResult = socket.WaitForAction();
+            // overlap or they take each other's events. A refused command never completes.
+            Event playResult = response.is_reply_text_success() ? socket.WaitForAction() : response;
 
             if (response.is_reply_text_success() && playResult.headers.Count > 1)
             {
@@ -71,8 +71,8 @@ namespace Meltaren.Agbara.API
         /// </summary>
         private void Bridge(IEnumerable<CallRequest> requests)
         {
-            socket.bridge(string.Join("|", requests.SelectMany(r => r.gateways).Select(APISocket.DialString)), CallUUID, true);
-            socket.WaitForAction();
+            if (socket.bridge(string.Join("|", requests.SelectMany(r => r.gateways).Select(APISocket.DialString)), CallUUID, true).is_reply_text_success())
+                socket.WaitForAction();
         }
 
         public void HangUp(int TimeToHangUp = 0)
@@ -106,9 +106,8 @@ namespace Meltaren.Agbara.API
 
             // The beep must finish before recording starts, otherwise the tone would be captured
             // in the file.
-            if (PlayBeep)
+            if (PlayBeep && socket.playback(file, "", CallUUID).is_reply_text_success())
             {
-                socket.playback(file, "", CallUUID);
                 Event response = socket.WaitForAction();
             }
 
@@ -156,7 +155,8 @@ namespace Meltaren.Agbara.API
             // The timeout is given in milliseconds, so the default 5 becomes "5000".
             Event getDigitResponse = socket.play_and_get_digits("1", NumberOfDigit.ToString(), "1", (Timeout * 1000).ToString(), FinishOnKey, null, null, "pagd_input", "0123456789*#", "", true, CallUUID);
 
-            Event response = socket.WaitForAction();
+            // A refused command never completes, and its reply holds no digits.
+            Event response = getDigitResponse.is_reply_text_success() ? socket.WaitForAction() : getDigitResponse;
             string digit = response.get_header("variable_pagd_input", "");
 
             if (!string.IsNullOrEmpty(digit))
@@ -189,11 +189,11 @@ namespace Meltaren.Agbara.API
 
             string TTSEngineAndVoice = String.Format("{0}|{1}|{2}",speakVariable,voice,Text);
 
-            socket.speak(TTSEngineAndVoice, CallUUID, true, Loop);
+            bool accepted = socket.speak(TTSEngineAndVoice, CallUUID, true, Loop).is_reply_text_success();
             
             // One completion event is consumed per loop, so the queue stays aligned for the next
-            // action.
-            for (int i = 1; i <= Loop; i++)
+            // action; a refused command has none.
+            for (int i = 1; i <= Loop && accepted; i++)
             {
                 Event response = socket.WaitForAction();
             }
@@ -203,14 +203,18 @@ namespace Meltaren.Agbara.API
         public void Wait(int Length = 0)
         {
             // Length is in seconds; the default 0 returns as soon as the sleep completes.
-            socket.sleep((Length * 1000).ToString(), CallUUID);
-            Event response = socket.WaitForAction();
+            if (socket.sleep((Length * 1000).ToString(), CallUUID).is_reply_text_success())
+            {
+                Event response = socket.WaitForAction();
+            }
         }
 
         public void Conference(int Length = 0)
         {
-            // Length is not used.
-            socket.conference("", this.CallUUID, true);
+            // Length is not used. The room is named after the call, which stays in it until it
+            // leaves; its completion is taken so the next action gets its own.
+            if (socket.conference(this.CallUUID, this.CallUUID, true).is_reply_text_success())
+                socket.WaitForAction();
         }
     }
 }

@@ -30,17 +30,6 @@ namespace Meltaren.Agbara.API
         private string fs_password = "";
         #endregion
 
-        #region Gateway Details
-        /// <summary>
-        /// These fields are overwritten on each call preparation, so PSTN and VOIP calls made at
-        /// the same time share them.
-        /// </summary>
-        private string gw = string.Empty,
-                       gw_codecs = string.Empty,
-                       gw_timeouts = string.Empty,
-                       gw_retries = string.Empty;
-        #endregion
-
         /// <summary>
         /// Missing or mistyped Fs_Inbound settings make AppSettingsReader throw here, before any
         /// connection is attempted.
@@ -110,6 +99,8 @@ namespace Meltaren.Agbara.API
             Queue<string> _timeouts             = new Queue<string>();
             Queue<string> _devices              = new Queue<string>();
             StringBuilder anothers              = new StringBuilder();
+            // The gateway settings are read into locals, so calls prepared at the same time keep their own.
+            string gw = string.Empty, gw_codecs = string.Empty, gw_timeouts = string.Empty, gw_retries = string.Empty;
 
             string sched_hangup_id              = string.Empty;
             // Only the first number before a comma or pipe is dialed; any others are dropped.
@@ -169,7 +160,7 @@ namespace Meltaren.Agbara.API
                 // The hangup is scheduled at answer, not at dial, so ringing time does not count;
                 // the schedule id is stored so the job can be found later.
                 anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
-                                                                             sched_hangup_id,    time_limit,                                         request_uuid));
+                                                                             sched_hangup_id,    call_timelimit,                                     request_uuid));
                 anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
 
@@ -213,6 +204,7 @@ namespace Meltaren.Agbara.API
             Queue<string> _timeouts = new Queue<string>();
             Queue<string> _devices = new Queue<string>();
            StringBuilder anothers = new StringBuilder();
+            string gw = string.Empty, gw_codecs = string.Empty, gw_timeouts = string.Empty, gw_retries = string.Empty;
 
             string sched_hangup_id = string.Empty;
             string[] to_splituuids = to.Split(',', '|');
@@ -260,7 +252,7 @@ namespace Meltaren.Agbara.API
             {
                 sched_hangup_id = Guid.NewGuid().ToString();
                 anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
-                                                                             sched_hangup_id, time_limit, request_uuid));
+                                                                             sched_hangup_id, call_timelimit, request_uuid));
                 anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
            
@@ -307,13 +299,19 @@ namespace Meltaren.Agbara.API
             // Registered before Originate, because the socket looks the request up by id to pick
             // its gateways and hangup handling needs it.
             socket._callRequests[request_uuid]  = objCallRequest;
-            // When Originate returns false, the response keeps Result false with empty Message and
-            // RequestUUID, and the request stays registered.
+            // When Originate returns false, the response says the call failed, and the request
+            // stays registered.
             if (socket.Originate(request_uuid))
             {
                 Resp.Message = "Call Request Executed Successfully";
                 Resp.Result = true;
                 Resp.RequestUUID = request_uuid;
+            }
+            else
+            {
+                Resp.Message = "Call Request Failed";
+                Resp.Result = false;
+                Resp.RequestUUID = "";
             }
             return Resp;
         }
@@ -338,6 +336,12 @@ namespace Meltaren.Agbara.API
                Resp.Message = "Call Request Executed Successfully";
                Resp.Result = true;
                Resp.RequestUUID = request_uuid;
+           }
+           else
+           {
+               Resp.Message = "Call Request Failed";
+               Resp.Result = false;
+               Resp.RequestUUID = "";
            }
            return Resp;
         }

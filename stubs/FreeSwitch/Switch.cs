@@ -160,7 +160,7 @@ namespace FreeSwitchStub
                     break;
                 case "sendmsg":
                     Call call;
-                    if (!Calls.TryGetValue(rest == "" ? c.OwnCall.Uuid : rest, out call)) { Reply(c, "-ERR invalid session id"); break; }
+                    if (!Calls.TryGetValue(rest == "" ? c.OwnCall.Uuid : rest, out call) || !call.Up) { Reply(c, "-ERR invalid session id"); break; }
                     Dictionary<string, string> msg = lines.Skip(1).Select(l => l.Split(new[] { ": " }, 2, StringSplitOptions.None)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
                     Reply(c, "+OK");
                     Task.Run(() => Execute(call, msg));
@@ -357,11 +357,13 @@ namespace FreeSwitchStub
                         Fire(call, "CHANNEL_ANSWER");
                         Task.Delay(TalkMs).ContinueWith(t => Hangup(call, "NORMAL_CLEARING"));
                         break;
-                    case "conference":
+                    case "conference": // holds the call until it hangs up, then completes
+                        while (call.Up) Thread.Sleep(20);
+                        break;
                     case "park":
-                        return; // these hold the call until it leaves them; a hangup ends them unreported
+                        return; // holds the call until it leaves; a hangup ends it unreported
                 }
-                if (call.Up) Fire(call, "CHANNEL_EXECUTE_COMPLETE", new Dictionary<string, string> { { "Application", app }, { "Application-Data", arg } });
+                if (call.Up || app == "conference") Fire(call, "CHANNEL_EXECUTE_COMPLETE", new Dictionary<string, string> { { "Application", app }, { "Application-Data", arg } });
             }
         }
 

@@ -23,8 +23,8 @@ namespace Meltaren.Agbara.API.Model
         }
 
         /// <summary>
-        /// Empty when mandatory parameters were missing; otherwise the id that ringing, answer and
-        /// hangup events will carry.
+        /// Empty when mandatory parameters were missing or the call failed; otherwise the id that
+        /// ringing, answer and hangup events will carry.
         /// </summary>
         private string _request_uuid;
 

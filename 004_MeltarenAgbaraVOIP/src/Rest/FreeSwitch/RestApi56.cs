@@ -116,7 +116,7 @@ namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
             {
                 sched_id = Guid.NewGuid().ToString();
                 call_vars.AppendFormat("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbaravoip_request_uuid {2}',",
-                    sched_id, time_limit, uuid);
+                    sched_id, _time_limit, uuid);
 
                 call_vars.AppendFormat("agbaravoip_sched_hangup_id={0},", sched_id);
             }
