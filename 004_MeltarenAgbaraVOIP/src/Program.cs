@@ -7,7 +7,7 @@ using Nancy.Hosting.Self;
 
 namespace Meltaren.AgbaraVOIP
 {
-    /// <summary>The REST API server: connects to the switch, then serves RestApi56 until stopped.</summary>
+    /// <summary>The REST API server: connects to the switch, then serves RestApi until stopped.</summary>
     public static class Program
     {
         public static NancyHost Start()
@@ -15,7 +15,7 @@ namespace Meltaren.AgbaraVOIP
             var settings = ConfigurationManager.AppSettings;
             RESTInboundSocket socket = new RESTInboundSocket(settings["Fs_Inbound_Host"], int.Parse(settings["Fs_Inbound_Port"]), settings["Fs_Inbound_Password"]);
             socket.connect();
-            RestApi56.inboundsocket = socket;
+            RestApi.inboundsocket = socket;
             NancyHost host = new NancyHost(new Uri(settings["Rest_Server_Url"]));
             host.Start();
             Console.WriteLine("REST API serving on {0}", settings["Rest_Server_Url"]);

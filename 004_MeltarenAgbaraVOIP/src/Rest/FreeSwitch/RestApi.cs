@@ -11,12 +11,12 @@ using Gateway = Meltaren.Agbara.API.Util.Gateway;
 
 namespace Meltaren.AgbaraVOIP.Rest.FreeSwitch
 {
-    public class RestApi56 : NancyModule
+    public class RestApi : NancyModule
     {
         /// <summary>Set by the start; Nancy builds a module for each request, and all share it.</summary>
         internal static RESTInboundSocket inboundsocket;
 
-        public RestApi56()
+        public RestApi()
         {
             Post["/Call"] = _ => Call(this.Bind<PostCallRequest>());
             Post["/BulkCall"] = _ => BulkCall(this.Bind<PostBulkCallRequest>());
