@@ -44,9 +44,9 @@ namespace Meltaren.Agbara.API
 
         private void ON_BACKGROUND_JOB(Event ev)
         {
-            CallRequest callRequest = new CallRequest(null, null);
+            CallRequest callRequest;
             string status = string.Empty;
-            string request_uuid = string.Empty;
+            string reason = string.Empty;
 
             string command = ev.get_header("Job-Command", "");
             string jobUUID = ev.get_header("Job-UUID", "");
@@ -62,11 +62,11 @@ namespace Meltaren.Agbara.API
                     if (i != -1)
                     {
                         status = str.Substring(0, i).Trim();
-                        request_uuid = str.Substring(i + 1).Trim();
+                        reason = str.Substring(i + 1).Trim();
                        
                     }
                 }
-                catch (Exception bmexcept)
+                catch (Exception)
                 {
                     return;
                 }
@@ -84,7 +84,7 @@ namespace Meltaren.Agbara.API
                 {
                     callRequest = _callRequests[requestUUID];
                 }
-                catch (Exception err)
+                catch (Exception)
                 {
                     return;
                 }
@@ -102,8 +102,7 @@ namespace Meltaren.Agbara.API
                     // the failure text as reason.
                     if (callRequest.gateways.Count == 0)
                     {
-                        string uuid = "";
-                        HangupComplete(requestUUID, uuid, request_uuid, ev);
+                        HangupComplete(requestUUID, "", reason, ev);
                         return;
                     }
 
@@ -134,13 +133,13 @@ namespace Meltaren.Agbara.API
         {
             CallRequest cr;
             bool ret = false;
-            Gateway gw = new Gateway(null, null, null, null, null, null);
+            Gateway gw;
             try
             {
                 cr = _callRequests[request_uuid];
                 
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 return false;
             }
@@ -149,7 +148,7 @@ namespace Meltaren.Agbara.API
             {
                 gw = cr.gateways.Dequeue();
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 // An empty gateway queue drops the request, so later job events for it are
                 // ignored.
@@ -158,11 +157,9 @@ namespace Meltaren.Agbara.API
             }
 
             // The answered leg is parked so the call can be driven afterwards.
-            string xferuuid = string.Format("'park' inline");
+            string dial_str = string.Format("originate {0} 'park' inline", DialString(gw));
 
-            string dial_str = string.Format("originate {0} {1}", DialString(gw), xferuuid);
-
-            BgApiResponse bg = (BgApiResponse)Task<Event>.Factory.StartNew(() => BgAPICommand(dial_str)).Result;
+            BgApiResponse bg = BgAPICommand(dial_str);
 
             if (bg.IsSuccess())
             {
