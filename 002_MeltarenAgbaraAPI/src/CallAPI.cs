@@ -98,14 +98,14 @@ namespace Meltaren.Agbara.API
             Queue<string> _codecs               = new Queue<string>();
             Queue<string> _timeouts             = new Queue<string>();
             Queue<string> _devices              = new Queue<string>();
-            StringBuilder anothers              = new StringBuilder();
+            StringBuilder call_vars             = new StringBuilder();
             // The gateway settings are read into locals, so calls prepared at the same time keep their own.
             string gw = string.Empty, gw_codecs = string.Empty, gw_timeouts = string.Empty, gw_retries = string.Empty;
 
             string sched_hangup_id              = string.Empty;
             // Only the first number before a comma or pipe is dialed; any others are dropped.
-            string[] to_splituuids              = to.Split(',', '|');
-            to                                  = _clean_dial_value(to_splituuids[0]);
+            string[] to_numbers                 = to.Split(',', '|');
+            to                                  = _clean_dial_value(to_numbers[0]);
 
             gw                                  = (string)reader.GetValue("PSTN_Gateways", gw.GetType());
             // One gateway per pipe-separated entry, with trailing slashes removed so the switch
@@ -125,31 +125,31 @@ namespace Meltaren.Agbara.API
             gw_timeouts                         = (string)reader.GetValue("PSTN_GatewayTimeouts", gw_timeouts.GetType());
             if (!string.IsNullOrEmpty(gw_timeouts))
             {
-                foreach (string temp_gw_codec in gw_timeouts.Split('|'))
-                    _timeouts.Enqueue(temp_gw_codec);
+                foreach (string temp_gw_timeout in gw_timeouts.Split('|'))
+                    _timeouts.Enqueue(temp_gw_timeout);
             }
 
             gw_retries                          = (string)reader.GetValue("PSTN_GatewayRetries", gw_retries.GetType());
             if (!string.IsNullOrEmpty(gw_retries))
             {
-                foreach (string temp_gw_codec in gw_retries.Split('|'))
-                    _retries.Enqueue(temp_gw_codec);
+                foreach (string temp_gw_retry in gw_retries.Split('|'))
+                    _retries.Enqueue(temp_gw_retry);
             }
 
             // The request id is set as a channel variable on every attempt so that switch events
             // can be traced back to this request.
             string request_uuid                 = Guid.NewGuid().ToString();
-            if (!string.IsNullOrEmpty(extra_dial_string)) anothers.Append(extra_dial_string);
+            if (!string.IsNullOrEmpty(extra_dial_string)) call_vars.Append(extra_dial_string);
 
            int hangup_on_ring_sec              = 0;
            // Unparsable input becomes -1, so an empty value adds nothing, while "0" hangs up on
            // the first ring.
            if (!Int32.TryParse(hangup_on_ring, out hangup_on_ring_sec)) hangup_on_ring_sec = -1;
 
-           if (hangup_on_ring_sec == 0) anothers.Append("execute_on_ring='hangup ORIGINATOR_CANCEL',");
-           else if (hangup_on_ring_sec > 0) anothers.Append(string.Format("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL',", hangup_on_ring_sec));
+           if (hangup_on_ring_sec == 0) call_vars.Append("execute_on_ring='hangup ORIGINATOR_CANCEL',");
+           else if (hangup_on_ring_sec > 0) call_vars.Append(string.Format("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL',", hangup_on_ring_sec));
 
-            if (!string.IsNullOrEmpty(send_digits)) anothers.Append(string.Format("execute_on_answer='send_dtmf {0}',", _clean_dial_value(send_digits)));
+            if (!string.IsNullOrEmpty(send_digits)) call_vars.Append(string.Format("execute_on_answer='send_dtmf {0}',", _clean_dial_value(send_digits)));
 
             int call_timelimit = 0;
             // Unparsable input becomes -1 here and 0 in the VOIP path; both skip the limit.
@@ -159,15 +159,15 @@ namespace Meltaren.Agbara.API
                 sched_hangup_id = Guid.NewGuid().ToString();
                 // The hangup is scheduled at answer, not at dial, so ringing time does not count;
                 // the schedule id is stored so the job can be found later.
-                anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
+                call_vars.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
                                                                              sched_hangup_id,    call_timelimit,                                     request_uuid));
-                anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
+                call_vars.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
 
-            anothers.Append(string.Format("agbara_request_uuid={0},", request_uuid));
+            call_vars.Append(string.Format("agbara_request_uuid={0},", request_uuid));
 
            // Placed last because it is the only entry with no trailing comma.
-           anothers.Append(string.Format("origination_caller_id_number={0}", _clean_dial_value(caller_id)));
+           call_vars.Append(string.Format("origination_caller_id_number={0}", _clean_dial_value(caller_id)));
 
             foreach (string device in _devices)
             {
@@ -185,7 +185,7 @@ namespace Meltaren.Agbara.API
                 // retries 2|1 give A, A, B.
                 for (int i = 1; i <= retry; i++)
                 {
-                    var gateway                 = new Gateway(request_uuid, to, device, codec, timeout.ToString(), anothers.ToString());
+                    var gateway                 = new Gateway(request_uuid, to, device, codec, timeout.ToString(), call_vars.ToString());
                     _gateways.Enqueue(gateway);
                 }
             }
@@ -203,12 +203,12 @@ namespace Meltaren.Agbara.API
             Queue<string> _codecs = new Queue<string>();
             Queue<string> _timeouts = new Queue<string>();
             Queue<string> _devices = new Queue<string>();
-           StringBuilder anothers = new StringBuilder();
+           StringBuilder call_vars = new StringBuilder();
             string gw = string.Empty, gw_codecs = string.Empty, gw_timeouts = string.Empty, gw_retries = string.Empty;
 
             string sched_hangup_id = string.Empty;
-            string[] to_splituuids = to.Split(',', '|');
-            to = _clean_dial_value(to_splituuids[0]);
+            string[] to_numbers = to.Split(',', '|');
+            to = _clean_dial_value(to_numbers[0]);
 
             gw = (string)reader.GetValue("VOIP_Gateways", gw.GetType());
             foreach (string tempgw in gw.Split('|'))
@@ -224,40 +224,40 @@ namespace Meltaren.Agbara.API
            gw_timeouts = (string)reader.GetValue("VOIP_GatewayTimeouts", gw_timeouts.GetType());
            if (!string.IsNullOrEmpty(gw_timeouts))
            {
-               foreach (string temp_gw_codec in gw_timeouts.Split('|'))
-                   _timeouts.Enqueue(temp_gw_codec);
+               foreach (string temp_gw_timeout in gw_timeouts.Split('|'))
+                   _timeouts.Enqueue(temp_gw_timeout);
            }
 
            gw_retries = (string)reader.GetValue("VOIP_GatewayRetries", gw_retries.GetType());
            if (!string.IsNullOrEmpty(gw_retries))
            {
-               foreach (string temp_gw_codec in gw_retries.Split('|'))
-                   _retries.Enqueue(temp_gw_codec);
+               foreach (string temp_gw_retry in gw_retries.Split('|'))
+                   _retries.Enqueue(temp_gw_retry);
            }
           
            string request_uuid = Guid.NewGuid().ToString();
-            if (!string.IsNullOrEmpty(extra_dial_string)) anothers.Append(extra_dial_string);
+            if (!string.IsNullOrEmpty(extra_dial_string)) call_vars.Append(extra_dial_string);
 
             int hangup_on_ring_sec = 0;
             if (!Int32.TryParse(hangup_on_ring, out hangup_on_ring_sec)) hangup_on_ring_sec = -1;
 
-            if (hangup_on_ring_sec == 0) anothers.Append("execute_on_ring='hangup ORIGINATOR_CANCEL',");
-            else if (hangup_on_ring_sec > 0) anothers.Append(string.Format("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL',", hangup_on_ring_sec));
+            if (hangup_on_ring_sec == 0) call_vars.Append("execute_on_ring='hangup ORIGINATOR_CANCEL',");
+            else if (hangup_on_ring_sec > 0) call_vars.Append(string.Format("execute_on_ring='sched_hangup +{0} ORIGINATOR_CANCEL',", hangup_on_ring_sec));
 
-            if (!string.IsNullOrEmpty(send_digits)) anothers.Append(string.Format("execute_on_answer='send_dtmf {0}',", _clean_dial_value(send_digits)));
+            if (!string.IsNullOrEmpty(send_digits)) call_vars.Append(string.Format("execute_on_answer='send_dtmf {0}',", _clean_dial_value(send_digits)));
 
             int call_timelimit = 0;
             if (!Int32.TryParse(time_limit, out call_timelimit)) call_timelimit = 0;
             if (call_timelimit > 0)
             {
                 sched_hangup_id = Guid.NewGuid().ToString();
-                anothers.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
+                call_vars.Append(string.Format("api_on_answer='sched_api +{1} {0} hupall ALLOTTED_TIMEOUT agbara_request_uuid {2}',",
                                                                              sched_hangup_id, call_timelimit, request_uuid));
-                anothers.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
+                call_vars.Append(string.Format("agbara_sched_hangup_id={0},", sched_hangup_id));
             }
            
-            anothers.Append(string.Format("agbara_request_uuid={0},", request_uuid));
-            anothers.Append(string.Format("origination_caller_id_number={0}", _clean_dial_value(caller_id)));
+            call_vars.Append(string.Format("agbara_request_uuid={0},", request_uuid));
+            call_vars.Append(string.Format("origination_caller_id_number={0}", _clean_dial_value(caller_id)));
 
            foreach (string device in _devices)
            {
@@ -271,7 +271,7 @@ namespace Meltaren.Agbara.API
 
                for (int i = 1; i <= retry; i++)
                {
-                   var gateway = new Gateway(request_uuid, to, device, codec, timeout.ToString(), anothers.ToString());
+                   var gateway = new Gateway(request_uuid, to, device, codec, timeout.ToString(), call_vars.ToString());
                    _gateways.Enqueue(gateway);
                }
            }
