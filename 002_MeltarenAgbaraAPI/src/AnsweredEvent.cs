@@ -88,7 +88,7 @@ namespace Meltaren.Agbara.API
                 string jobUUID = Guid.NewGuid().ToString();
                 // Schedules uuid_kill TimeToHangUp seconds ahead, e.g. 30 gives "+30"; the job id
                 // is a fresh GUID so schedules never collide.
-                APIResponse response = (APIResponse)socket.APICommand(string.Format("sched_api +{1} {0} uuid_kill {2} ALLOTTED_TIMEOUT", jobUUID, TimeToHangUp, CallUUID));
+                socket.APICommand(string.Format("sched_api +{1} {0} uuid_kill {2} ALLOTTED_TIMEOUT", jobUUID, TimeToHangUp, CallUUID));
             }
 
         }
@@ -102,13 +102,13 @@ namespace Meltaren.Agbara.API
             RecordResponse result = new RecordResponse();
             string ext = "wav";
             string filename = string.Format("C:/sounds/{0}.{1}", CallUUID, ext);
-            string file = "tone_stream://%(300,200,700)";
+            string beep = "tone_stream://%(300,200,700)";
 
             // The beep must finish before recording starts, otherwise the tone would be captured
             // in the file.
-            if (PlayBeep && socket.playback(file, "", CallUUID).is_reply_text_success())
+            if (PlayBeep && socket.playback(beep, "", CallUUID).is_reply_text_success())
             {
-                Event response = socket.WaitForAction();
+                socket.WaitForAction();
             }
 
             Event recordResponse = socket.record(filename, Length.ToString(), "500", "15", FinishOnKey, CallUUID, true);
@@ -178,7 +178,7 @@ namespace Meltaren.Agbara.API
 
         public void Speak(string Text, bool IsFemaleVoice = true, int Loop = 1)
         {
-            string speakVariable = "flite";
+            string ttsEngine = "flite";
             string voice = "slt";
             if (!IsFemaleVoice)
                 voice = "kal";
@@ -187,7 +187,7 @@ namespace Meltaren.Agbara.API
             if (Loop <= 0)
                 Loop = 10;
 
-            string TTSEngineAndVoice = String.Format("{0}|{1}|{2}",speakVariable,voice,Text);
+            string TTSEngineAndVoice = String.Format("{0}|{1}|{2}",ttsEngine,voice,Text);
 
             bool accepted = socket.speak(TTSEngineAndVoice, CallUUID, true, Loop).is_reply_text_success();
             
@@ -195,7 +195,7 @@ namespace Meltaren.Agbara.API
             // action; a refused command has none.
             for (int i = 1; i <= Loop && accepted; i++)
             {
-                Event response = socket.WaitForAction();
+                socket.WaitForAction();
             }
             
         }
@@ -205,7 +205,7 @@ namespace Meltaren.Agbara.API
             // Length is in seconds; the default 0 returns as soon as the sleep completes.
             if (socket.sleep((Length * 1000).ToString(), CallUUID).is_reply_text_success())
             {
-                Event response = socket.WaitForAction();
+                socket.WaitForAction();
             }
         }
 
