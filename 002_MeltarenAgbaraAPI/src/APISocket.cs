@@ -3,7 +3,6 @@ using System.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Text;
-using System.Threading.Tasks;
 using Meltaren.Agbara.Core.FreeSwitch;
 using Meltaren.Agbara.API;
 using Meltaren.Agbara.API.Util;
